@@ -35,6 +35,7 @@ namespace IxtaDor
             switch (feed)
             {
                 case "room-types": return MapRoomTypesLocal(rows);
+                case "room-types-online": return MapRoomTypesOnline(rows);
                 case "rooms": return MapRooms(rows);
                 case "bookings-": return MapBookings(rows);
                 case "calendar-": return MapCalendar(rows);

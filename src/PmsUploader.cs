@@ -26,12 +26,13 @@ namespace IxtaDor
 
         /// <summary>
         /// The longest matching prefix wins, so a "room-types-online…" file is not taken as
-        /// "room-types". That prefix has no module, so such files are not sent.
+        /// "room-types". Both room-type prefixes go to the "room-types" module.
         /// </summary>
         private static readonly string[] AllPrefixes = { "room-types-online", "room-types", "rooms", "bookings-", "calendar-", "cm-rate", "out-of-order-" };
         private static readonly Dictionary<string, string> Modules = new Dictionary<string, string>
         {
             { "room-types", "room-types" },
+            { "room-types-online", "room-types" },
             { "rooms", "rooms" },
             { "bookings-", "bookings" },
             { "calendar-", "calendar" },
