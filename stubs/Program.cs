@@ -29,8 +29,6 @@ namespace IxtaDor.Stubs
         private static readonly Dictionary<string, Dictionary<string, JsonNode>> Calendar = new Dictionary<string, Dictionary<string, JsonNode>>();
         // site -> booking # -> newest "last changed"
         private static readonly Dictionary<string, Dictionary<string, string>> Bookings = new Dictionary<string, Dictionary<string, string>>();
-        // module -> records taken
-        private static readonly Dictionary<string, List<JsonNode>> PmsRecords = new Dictionary<string, List<JsonNode>>();
         private static readonly HashSet<string> IdempotencyKeys = new HashSet<string>();
 
         private static void Main()
@@ -86,14 +84,7 @@ namespace IxtaDor.Stubs
             }
             if (request.HttpMethod != "POST" || !SyncRoutes.Contains(path)) return (404, Error("not_found", path));
 
-            Stream stream = request.InputStream;
-            if (string.Equals(request.Headers["Content-Encoding"], "gzip", StringComparison.OrdinalIgnoreCase))
-            {
-                stream = new GZipStream(stream, CompressionMode.Decompress);
-            }
-            string text;
-            using (var reader = new StreamReader(stream, Encoding.UTF8)) text = reader.ReadToEnd();
-            if (!(JsonNode.Parse(text) is JsonObject payload) || !(payload["data"] is JsonArray data))
+            if (!(ReadJson(request) is JsonObject payload) || !(payload["data"] is JsonArray data))
             {
                 return (400, Error("bad_request", "expected {\"data\": [...]}"));
             }
@@ -128,13 +119,10 @@ namespace IxtaDor.Stubs
             if (request.HttpMethod != "POST" || !PmsModules.Contains(module)) return (404, Error("not_found", path));
             if (string.IsNullOrEmpty(request.Headers["X-API-KEY"])) return (401, Error("unauthorized", "missing X-API-KEY"));
 
-            string text;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) text = reader.ReadToEnd();
-            if (!(JsonNode.Parse(text) is JsonArray records)) return (400, Error("bad_request", "expected a JSON array of records"));
+            if (!(ReadJson(request) is JsonArray records)) return (400, Error("bad_request", "expected a JSON array of records"));
 
             string key = request.Headers["Idempotency-Key"];
             bool replay = !string.IsNullOrEmpty(key) && !IdempotencyKeys.Add(key);
-            if (!replay) Table(PmsRecords, module).AddRange(records.Select(r => r?.DeepClone()));
             var answer = new JsonObject
             {
                 ["status"] = "ok",
@@ -143,6 +131,17 @@ namespace IxtaDor.Stubs
                 ["summary"] = new JsonObject { ["received"] = records.Count, ["taken"] = replay ? 0 : records.Count }
             };
             return (200, answer.ToJsonString());
+        }
+
+        /// <summary>The request body as JSON, decompressed first when it is sent gzip-encoded.</summary>
+        private static JsonNode ReadJson(HttpListenerRequest request)
+        {
+            Stream stream = request.InputStream;
+            if (string.Equals(request.Headers["Content-Encoding"], "gzip", StringComparison.OrdinalIgnoreCase))
+            {
+                stream = new GZipStream(stream, CompressionMode.Decompress);
+            }
+            using (var reader = new StreamReader(stream, Encoding.UTF8)) return JsonNode.Parse(reader.ReadToEnd());
         }
 
         private static T Table<T>(Dictionary<string, T> tables, string name) where T : new()

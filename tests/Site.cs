@@ -88,7 +88,6 @@ namespace IxtaDor.Tests
         {
             if (Listening()) return;
             process = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Stubs.dll") + "\"") { RedirectStandardOutput = true });
-            process.OutputDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             for (int i = 0; i < 100 && !Listening(); i++) Thread.Sleep(100);
         }
