@@ -19,8 +19,9 @@ namespace IxtaDor
             }
             catch (Exception ex)
             {
-                // Errors are only printed, so the caller never learns that a write failed.
+                // Printed, then passed on so that the caller learns that the write failed.
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
 

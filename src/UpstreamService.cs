@@ -71,9 +71,9 @@ namespace IxtaDor
                     string archiveFile = System.IO.Path.Combine(this.RootDirectory, "archive", this.DataFile.Name);
                     StringContent content = new StringContent(json, Encoding.UTF8, "application/json");
                     HttpResponseMessage response = await client.PostAsync(m.route , content);
-                    // Runs for any response that arrives, whatever its status code. It is skipped
-                    // only when the post throws.
-                    System.IO.File.Move(file, archiveFile);
+                    // Only an accepted upload is archived; a refused one stays to be sent again.
+                    if (response.IsSuccessStatusCode)
+                        System.IO.File.Move(file, archiveFile);
                     Console.WriteLine(String.Format("{0} processing", m.route));
                     Console.WriteLine(response.Content.ReadAsStringAsync().Result);
                     return response.Content.ReadAsStringAsync().Result;

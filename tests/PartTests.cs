@@ -48,7 +48,7 @@ namespace IxtaDor.Tests
         }
 
         [Fact]
-        public async Task SendDataPostsTheFileToItsRouteAndArchivesIt()
+        public async Task SendDataPostsTheFileToItsRouteAndArchivesItOnlyWhenAccepted()
         {
             string root = Directory.CreateTempSubdirectory("upstream-").FullName;
             Directory.CreateDirectory(Path.Combine(root, "archive"));
@@ -60,6 +60,11 @@ namespace IxtaDor.Tests
             Assert.Equal("", unknown);
             Assert.Null(handler.Request);
 
+            handler.Status = HttpStatusCode.InternalServerError;
+            await new UpstreamService { DataFile = new FileInfo(file), RootDirectory = root, FileStack = "room-types-online" }.SendData(new HttpClient(handler));
+            Assert.True(File.Exists(file));
+
+            handler.Status = HttpStatusCode.OK;
             string answer = await new UpstreamService { DataFile = new FileInfo(file), RootDirectory = root, FileStack = "room-types-online" }.SendData(new HttpClient(handler));
 
             Assert.Equal("{\"taken\":true}", answer);
@@ -77,11 +82,13 @@ namespace IxtaDor.Tests
 
             public string Body { get; private set; }
 
+            public HttpStatusCode Status { get; set; } = HttpStatusCode.OK;
+
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
                 Request = request;
                 Body = await request.Content.ReadAsStringAsync(cancellationToken);
-                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"taken\":true}") };
+                return new HttpResponseMessage(Status) { Content = new StringContent("{\"taken\":true}") };
             }
         }
     }
