@@ -85,7 +85,7 @@ namespace IxtaDor
 
             if (jsonObject is JObject)
             {
-                responseArray = new JArray { (JObject)jsonObject };
+                responseArray = new JArray { jsonObject };
             }
             else if (jsonObject is JArray)
             {
@@ -143,8 +143,7 @@ namespace IxtaDor
                                 new JProperty("calendarSetup", false));
                     File.WriteAllText(jsonFilePath, jo.ToString());
                 }
-                string jsonData = File.ReadAllText(jsonFilePath);
-                JObject setupJson = JObject.Parse(jsonData);
+                JObject setupJson = JObject.Parse(File.ReadAllText(jsonFilePath));
 
                 var setupChecks = new[]
                 {
@@ -385,7 +384,7 @@ namespace IxtaDor
 
                     if (jsonObject is JObject)
                     {
-                        responseArray = new JArray { (JObject)jsonObject };
+                        responseArray = new JArray { jsonObject };
 
                     }
                     else if (jsonObject is JArray)
