@@ -81,15 +81,15 @@ namespace IxtaDor
         {
             JToken jsonObject = JToken.Parse(File.ReadAllText(Path.Combine(SatinPath, SetupFolder, jsonFilePath)));
 
-            JArray responseArray;
+            JArray rows;
 
             if (jsonObject is JObject)
             {
-                responseArray = new JArray { jsonObject };
+                rows = new JArray { jsonObject };
             }
             else if (jsonObject is JArray)
             {
-                responseArray = (JArray)jsonObject;
+                rows = (JArray)jsonObject;
             }
             else
             {
@@ -98,7 +98,7 @@ namespace IxtaDor
 
             var payload = new JObject
             {
-                ["data"] = responseArray,
+                ["data"] = rows,
                 ["isSetup"] = true
             };
 
@@ -380,16 +380,16 @@ namespace IxtaDor
                 {
                     JToken jsonObject = JToken.Parse(File.ReadAllText(filePath));
 
-                    JArray responseArray;
+                    JArray rows;
 
                     if (jsonObject is JObject)
                     {
-                        responseArray = new JArray { jsonObject };
+                        rows = new JArray { jsonObject };
 
                     }
                     else if (jsonObject is JArray)
                     {
-                        responseArray = (JArray)jsonObject;
+                        rows = (JArray)jsonObject;
                     }
                     else
                     {
@@ -403,15 +403,15 @@ namespace IxtaDor
                         // The site comes from the first row only, so the file is treated as one
                         // site. With no rows or no site, no diff is made and the whole file is
                         // posted.
-                        string site = (responseArray.FirstOrDefault() as JObject)?["site"]?.ToString();
+                        string site = (rows.FirstOrDefault() as JObject)?["site"]?.ToString();
                         if (!string.IsNullOrEmpty(site))
                         {
                             JArray snapshot = await DownloadSnapshotAsync(site, function).ConfigureAwait(false);
-                            responseArray = DiffForFunction(function, responseArray, snapshot);
+                            rows = DiffForFunction(function, rows, snapshot);
 
                             // When nothing changed, this returns before both the POST and
                             // PmsUploader.
-                            if (responseArray.Count == 0)
+                            if (rows.Count == 0)
                             {
                                 Console.WriteLine("No " + function + " changes for site " + site + "; skipping upload.");
                                 return;
@@ -421,7 +421,7 @@ namespace IxtaDor
 
                     JObject jsonObjectContent = new JObject
                     {
-                        ["data"] = responseArray,
+                        ["data"] = rows,
                         ["isSetup"] = false
                     };
 
@@ -443,7 +443,7 @@ namespace IxtaDor
 
                     // Reached even when the POST fails, because that failure is caught above. It
                     // receives the diffed rows, not the whole file.
-                    await PmsUploader.TrySendAsync(filePath, responseArray);
+                    await PmsUploader.TrySendAsync(filePath, rows);
                 }
             }
             catch (Exception ex)
