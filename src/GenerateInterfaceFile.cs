@@ -15,14 +15,14 @@ namespace IxtaDor
 
 
             CreateFile createFile = new CreateFile();
-            GenerateInterfaceFile generateID = new GenerateInterfaceFile();
+            GenerateInterfaceFile generator = new GenerateInterfaceFile();
 
             // This must run before FileMessage, which reads the static serial.
-            SerialNumber = generateID.RandomString();
-            createFile.FileText = generateID.FileMessage(Channel, Message, MessageType);
+            SerialNumber = generator.RandomString();
+            createFile.FileText = generator.FileMessage(Channel, Message, MessageType);
             createFile.FileName = "in-" + Channel + "-" + SerialNumber + ".txt";
-            createFile.DirectoryPath = generateID.RootDirectory;
-            Console.WriteLine(generateID.RootDirectory);
+            createFile.DirectoryPath = generator.RootDirectory;
+            Console.WriteLine(generator.RootDirectory);
             createFile.Create();
         }
         /// <summary>
@@ -38,13 +38,12 @@ namespace IxtaDor
 
         private string FileMessage(string Channel, string Message, string MessageType)
         {
-            int count = Message.Length;
-            string content = string.Format("{0} {1}  {2} {3}  {4}",SerialNumber, DateTime.Now, Channel, MessageType, count);
+            string content = string.Format("{0} {1}  {2} {3}  {4}",SerialNumber, DateTime.Now, Channel, MessageType, Message.Length);
 
             // The line totals 100 plus the message length. For example, a 40-char header and a
             // 7-char message give width 67 and a 107-char line. A negative width throws.
-            int padinglength = 100 - content.Length + Message.Length;
-            content =  content + Message.PadLeft(padinglength);
+            int paddingLength = 100 - content.Length + Message.Length;
+            content =  content + Message.PadLeft(paddingLength);
             return content;
 
 
