@@ -47,14 +47,14 @@ namespace IxtaDor
         {
             try
             {
-                dynamic m = ApiMeta();
-                if (m !=null)
+                dynamic meta = ApiMeta();
+                if (meta !=null)
                 {
-                    Console.WriteLine(String.Format("{0} processing...", m.route));
+                    Console.WriteLine(String.Format("{0} processing...", meta.route));
                     // HttpClient allows BaseAddress to be set only before its first request, so a
                     // client that has already sent one throws here and the catch returns the
                     // message.
-                    client.BaseAddress = new Uri(m.baseAddress);
+                    client.BaseAddress = new Uri(meta.baseAddress);
                     // Add an Accept header for JSON format.
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(
@@ -70,11 +70,11 @@ namespace IxtaDor
                     // subfolder exists there.
                     string archiveFile = System.IO.Path.Combine(this.RootDirectory, "archive", this.DataFile.Name);
                     StringContent content = new StringContent(json, Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await client.PostAsync(m.route , content);
+                    HttpResponseMessage response = await client.PostAsync(meta.route , content);
                     // Only an accepted upload is archived; a refused one stays to be sent again.
                     if (response.IsSuccessStatusCode)
                         System.IO.File.Move(file, archiveFile);
-                    Console.WriteLine(String.Format("{0} processing", m.route));
+                    Console.WriteLine(String.Format("{0} processing", meta.route));
                     Console.WriteLine(response.Content.ReadAsStringAsync().Result);
                     return response.Content.ReadAsStringAsync().Result;
 
